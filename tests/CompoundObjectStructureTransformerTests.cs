@@ -11,6 +11,8 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
     // One class, so the test that changes NAMESEPARATOR never runs beside the others.
     public class CompoundObjectStructureTransformerTests
     {
+        public enum Kind { Draft, Final }
+
         public class Author
         {
             public string Name { get; set; }
@@ -22,6 +24,10 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
             public List<Author> Authors { get; set; }
             public Dictionary<string, int> Pages { get; set; }
             public DateTime Published { get; set; }
+            public string Note { get; set; }
+            public Kind Kind { get; set; }
+            public decimal Price { get; set; }
+            public Guid Id { get; set; }
         }
 
         [Fact]
@@ -33,6 +39,9 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
                 Authors = new List<Author> { new Author { Name = "Ada" }, new Author { Name = "Bo" } },
                 Pages = new Dictionary<string, int> { ["first"] = 3 },
                 Published = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc),
+                Kind = Kind.Final,
+                Price = 1.5m,
+                Id = new Guid("6f9619ff-8b86-d011-b42d-00c04fc964ff"),
             };
 
             var expected = new Dictionary<string, string>
@@ -42,6 +51,10 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
                 ["doc__paper__Authors[1]__Name"] = "Bo",
                 ["doc__paper__Pages__first"] = "3",
                 ["doc__paper__Published"] = "2024-01-02T03:04:05.000Z",
+                ["doc__paper__Note"] = null,
+                ["doc__paper__Kind"] = "Final",
+                ["doc__paper__Price"] = "1.5",
+                ["doc__paper__Id"] = "6f9619ff-8b86-d011-b42d-00c04fc964ff",
             };
             Assert.Equal(expected, paper.DecomposeIntoScalars("doc.paper"));
         }
@@ -49,11 +62,12 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
         [Fact]
         public void DecomposeIntoScalars_FlattensAJObject()
         {
-            var json = JObject.Parse("{\"name\":\"a\",\"tags\":[\"x\",\"y\"],\"size\":{\"k\":1}}");
+            var json = JObject.Parse("{\"name\":\"a\",\"none\":null,\"tags\":[\"x\",\"y\"],\"size\":{\"k\":1}}");
 
             var expected = new Dictionary<string, string>
             {
                 ["j__name"] = "a",
+                ["j__none"] = null,
                 ["j__tags[0]"] = "x",
                 ["j__tags[1]"] = "y",
                 ["j__size__k"] = "1",
@@ -70,9 +84,12 @@ namespace Welronix.Extensions.NewtonSoftJson.Tests
                 ["rows[2]__v"] = "b",
                 ["rows[0]__v"] = "a",
                 ["meta__count"] = 3,
+                ["meta__note"] = null,
+                ["tags[1]"] = "y",
+                ["tags[0]"] = "x",
             };
 
-            Assert.Equal("{\"rows\":[{\"v\":\"a\"},{\"v\":\"b\"},{\"v\":\"c\"}],\"meta\":{\"count\":\"3\"}}",
+            Assert.Equal("{\"rows\":[{\"v\":\"a\"},{\"v\":\"b\"},{\"v\":\"c\"}],\"meta\":{\"count\":\"3\",\"note\":null},\"tags\":[\"x\",\"y\"]}",
                 JsonConvert.SerializeObject(source.ComposeIntoCompoundObject()));
         }
 

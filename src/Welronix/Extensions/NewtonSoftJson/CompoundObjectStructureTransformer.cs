@@ -38,16 +38,19 @@ namespace Welronix.Extensions.NewtonSoftJson
             string name)
         {
 
-            // A null source or a null property value throws here, because null is not handled
-            // before GetType.
+            // A null source or property value is kept as a null entry under its name.
+            if (source == null)
+            {
+                dictionary[name] = null;
+                return;
+            }
             var type = source.GetType();
             
             // If the field is a scalar, add it to the dictionary
-            if (source.GetType().IsPrimitive || type == typeof(string))
+            if (source.GetType().IsPrimitive || type == typeof(string) || type.IsEnum || type == typeof(decimal) || type == typeof(Guid))
             {
-                // Primitives use the current culture in ToString, so a double may be written with
-                // a comma.
-                dictionary[name] = source.ToString();
+                // Written in the invariant culture, like dates, so a double never gets a comma.
+                dictionary[name] = Convert.ToString(source, CultureInfo.InvariantCulture);
             }
             else if (type == typeof(DateTime))
             {
@@ -110,9 +113,8 @@ namespace Welronix.Extensions.NewtonSoftJson
 
         public static Dictionary<string, object> ComposeIntoCompoundObject(this Dictionary<string, object> source)
         {
-            // Every value is stringified first, so the rebuilt leaves are always strings; a null
-            // value throws.
-            return AssemblyIntoCompoundObject(source.Select(a => new KeyValuePair<string, string>(a.Key, a.Value.ToString())));
+            // Every value is stringified first, so the rebuilt leaves are always strings or null.
+            return AssemblyIntoCompoundObject(source.Select(a => new KeyValuePair<string, string>(a.Key, a.Value?.ToString())));
         }
 
 
@@ -128,9 +130,15 @@ namespace Welronix.Extensions.NewtonSoftJson
             {
                 var firstEntryValue = entry.First();
                 // Only the first key decides: a group whose first key has no separator is taken as
-                // a scalar, and other keys in that group are dropped.
+                // a scalar, and other keys in that group are dropped, or, when that key has an
+                // index such as "tags[0]", as a list of scalars in the order of their index.
                 if (!firstEntryValue.Contains(NAMESEPARATOR))
                 {
+                    if (firstEntryValue.Contains("["))
+                    {
+                        returned[entry.Key] = (from a in dictionary where entry.Contains(a.Key) orderby ExtractArrayIndex(a.Key) select (object)a.Value).ToList();
+                        continue;
+                    }
                     returned[firstEntryValue] = (from x in dictionary where x.Key == firstEntryValue select x).First().Value;
                     continue;
                 }
@@ -256,11 +264,10 @@ namespace Welronix.Extensions.NewtonSoftJson
         {
             var indexA = source.IndexOf(NAMESEPARATOR, StringComparison.Ordinal);
 
-            if (indexA == -1)
+            if (indexA != -1)
             {
-                return source;
+                source =  source.Substring(0, indexA);
             }
-            source =  source.Substring(0, indexA);
 
             var indexB = source.IndexOf('[');
             if (indexB == -1)
