@@ -114,11 +114,11 @@ namespace Welronix.Extensions.NewtonSoftJson
         public static Dictionary<string, object> ComposeIntoCompoundObject(this Dictionary<string, object> source)
         {
             // Every value is stringified first, so the rebuilt leaves are always strings or null.
-            return AssemblyIntoCompoundObject(source.Select(a => new KeyValuePair<string, string>(a.Key, a.Value?.ToString())));
+            return AssembleIntoCompoundObject(source.Select(a => new KeyValuePair<string, string>(a.Key, a.Value?.ToString())));
         }
 
 
-        private static Dictionary<string, object> AssemblyIntoCompoundObject(IEnumerable<KeyValuePair<string, string>> dictionary)
+        private static Dictionary<string, object> AssembleIntoCompoundObject(IEnumerable<KeyValuePair<string, string>> dictionary)
         {
             var returned = new Dictionary<string, object>();
 
@@ -150,13 +150,13 @@ namespace Welronix.Extensions.NewtonSoftJson
                 if (outerField.Contains("["))
                 {
                     var arrayElements = from a in dictionary where entry.Contains(a.Key) select a;
-                    returned[entry.Key] = AssemblyIntoArray(arrayElements);
+                    returned[entry.Key] = AssembleIntoArray(arrayElements);
                     continue;
                 }
 
                 // Handles as compound object
                 var objectElements = from a in dictionary where entry.Contains(a.Key) select new KeyValuePair<string, string>(a.Key.TrimOuterFieldName(), a.Value);
-                returned[entry.Key] = AssemblyIntoCompoundObject(objectElements);
+                returned[entry.Key] = AssembleIntoCompoundObject(objectElements);
             }
 
             return returned;
@@ -165,7 +165,7 @@ namespace Welronix.Extensions.NewtonSoftJson
         
         
 
-        private static List<object> AssemblyIntoArray(IEnumerable<KeyValuePair<string, string>> dictionary)
+        private static List<object> AssembleIntoArray(IEnumerable<KeyValuePair<string, string>> dictionary)
         {
             var returned = new List<object>();
 
@@ -224,7 +224,7 @@ namespace Welronix.Extensions.NewtonSoftJson
                
                 // The remaining keys are rebuilt as one nested object per element, so each list
                 // element is always a dictionary.
-                var entryItem = AssemblyIntoCompoundObject(arrayEntryValueDict);
+                var entryItem = AssembleIntoCompoundObject(arrayEntryValueDict);
                 returned.Add(entryItem);
             }
 
