@@ -124,27 +124,27 @@ namespace Welronix.Extensions.NewtonSoftJson
 
             // Keys are grouped by their first segment with any index removed, so "p[0]__a" and
             // "p[1]__b" both fall under "p".
-            var levelOneDict = ((from a in dictionary select a.Key).GroupBy(b => b.OuterNormalizedFieldName()));
+            var keyGroups = ((from a in dictionary select a.Key).GroupBy(b => b.OuterNormalizedFieldName()));
 
-            foreach (var entry in levelOneDict)
+            foreach (var entry in keyGroups)
             {
-                var firstEntryValue = entry.First();
+                var firstKey = entry.First();
                 // Only the first key decides: a group whose first key has no separator is taken as
                 // a scalar, and other keys in that group are dropped, or, when that key has an
                 // index such as "tags[0]", as a list of scalars in the order of their index.
-                if (!firstEntryValue.Contains(NAMESEPARATOR))
+                if (!firstKey.Contains(NAMESEPARATOR))
                 {
-                    if (firstEntryValue.Contains("["))
+                    if (firstKey.Contains("["))
                     {
                         returned[entry.Key] = (from a in dictionary where entry.Contains(a.Key) orderby ExtractArrayIndex(a.Key) select (object)a.Value).ToList();
                         continue;
                     }
-                    returned[firstEntryValue] = (from x in dictionary where x.Key == firstEntryValue select x).First().Value;
+                    returned[firstKey] = (from x in dictionary where x.Key == firstKey select x).First().Value;
                     continue;
                 }
 
                 // Check for array
-                var outerField = firstEntryValue.OuterFieldName();
+                var outerField = firstKey.OuterFieldName();
                 
                 // An index on the first segment means the whole group is rebuilt as a list.
                 if (outerField.Contains("["))
@@ -173,9 +173,9 @@ namespace Welronix.Extensions.NewtonSoftJson
 
             // Ordinal order sorts "[10]" before "[2]"; the later OrderBy on the numeric index
             // restores the list order.
-            var levelOneDict = ((from a in dictionary select a.Key).GroupBy(b => b).OrderBy(c => c.Key));
+            var keyGroups = ((from a in dictionary select a.Key).GroupBy(b => b).OrderBy(c => c.Key));
 
-            foreach (var entry in levelOneDict)
+            foreach (var entry in keyGroups)
             {
                 // The field name should be something like this: papers[0]__title, or papers[0]__authors[0]__title
                 // Split the filename with [n]
