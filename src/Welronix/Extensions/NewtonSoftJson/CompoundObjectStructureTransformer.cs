@@ -47,7 +47,7 @@ namespace Welronix.Extensions.NewtonSoftJson
             var type = source.GetType();
             
             // If the field is a scalar, add it to the dictionary
-            if (source.GetType().IsPrimitive || type == typeof(string) || type.IsEnum || type == typeof(decimal) || type == typeof(Guid))
+            if (type.IsPrimitive || type == typeof(string) || type.IsEnum || type == typeof(decimal) || type == typeof(Guid))
             {
                 // Written in the invariant culture, like dates, so a double never gets a comma.
                 dictionary[name] = Convert.ToString(source, CultureInfo.InvariantCulture);
@@ -124,7 +124,7 @@ namespace Welronix.Extensions.NewtonSoftJson
 
             // Keys are grouped by their first segment with any index removed, so "p[0]__a" and
             // "p[1]__b" both fall under "p".
-            var keyGroups = ((from a in dictionary select a.Key).GroupBy(b => b.OuterNormalizedFieldName()));
+            var keyGroups = (from a in dictionary select a.Key).GroupBy(b => b.OuterNormalizedFieldName());
 
             foreach (var entry in keyGroups)
             {
@@ -173,7 +173,7 @@ namespace Welronix.Extensions.NewtonSoftJson
 
             // Ordinal order sorts "[10]" before "[2]"; the later OrderBy on the numeric index
             // restores the list order.
-            var keyGroups = ((from a in dictionary select a.Key).GroupBy(b => b).OrderBy(c => c.Key));
+            var keyGroups = (from a in dictionary select a.Key).GroupBy(b => b).OrderBy(c => c.Key);
 
             foreach (var entry in keyGroups)
             {
